@@ -77,6 +77,8 @@ namespace DescargaSatFiel
             _nombreArchivo = nombreArchivo;
             _tipoComprobante = tipoComprobante;
             _masDe500 = masDe500;
+            // Under 500 results the first pass takes the whole range at once.
+            _esPrimerDescarga = !_masDe500;
             _tipoNomina = tipoNomina;
             _uuid = uuid;
             _estadoVigenteCancelado = estadoVigenteCancelado;
