@@ -135,10 +135,14 @@ namespace System.Windows.Forms
         {
             if (setCookie == null)
                 return;
-            cookies.SetCookies(destino, setCookie);
-            sitios.Add(destino.GetLeftPart(UriPartial.Authority) + "/");
-            // One line a site: its address, a tab, and its cookies as a Cookie header sends them.
-            File.WriteAllLines(archivoCookies, sitios.Select(s => s + "\t" + cookies.GetCookieHeader(new Uri(s))));
+            // Loads run on pool threads.
+            lock (sitios)
+            {
+                cookies.SetCookies(destino, setCookie);
+                sitios.Add(destino.GetLeftPart(UriPartial.Authority) + "/");
+                // One line a site: its address, a tab, and its cookies as a Cookie header sends them.
+                File.WriteAllLines(archivoCookies, sitios.Select(s => s + "\t" + cookies.GetCookieHeader(new Uri(s))));
+            }
         }
 
         private class Redireccion : IWebRequestCreate

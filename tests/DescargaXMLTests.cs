@@ -72,7 +72,8 @@ namespace DescargaSatFiel.Tests
     {
         private const string R1 = "5A1C2E3F-0B1D-4C5E-8F70-000000000001", R2 = "5A1C2E3F-0B1D-4C5E-8F70-000000000002",
             R3 = "5A1C2E3F-0B1D-4C5E-8F70-000000000003", R4 = "5A1C2E3F-0B1D-4C5E-8F70-000000000004";
-        // The library joins its control files to this folder as it is given, without a separator.
+        // The test host gives this folder without a trailing separator; the library appends its
+        // file names to it as it is, and so do these tests.
         private static readonly string app = AppDomain.CurrentDomain.BaseDirectory;
         private readonly Portal portal;
         private readonly string carpeta = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -137,7 +138,7 @@ namespace DescargaSatFiel.Tests
                 });
             }
             trabajosUi.Add(() => hecho.Set());
-            hecho.WaitOne();
+            Assert.True(hecho.WaitOne(TimeSpan.FromMinutes(3)), "SolicitarDescarga did not return");
             File.Delete(respuesta);
             return resultado;
         }
