@@ -71,12 +71,12 @@ namespace PortalSat
 
             if (ruta == "/nidp/app/login" && req.QueryString["id"] == "SATx509Custom")
             {
-                LoginFiel(ctx, form);
+                AccesoFiel(ctx, form);
                 return;
             }
             if (ruta == "/nidp/app/login")
             {
-                LoginCiecPost(ctx, form);
+                AccesoCiec(ctx, form);
                 return;
             }
             if (ruta == "/Sesion.aspx")
@@ -124,7 +124,7 @@ namespace PortalSat
         }
 
         /// <summary>RFC and CIEC with a captcha. Pairs come from usuarios.txt ("RFC CIEC" a line).</summary>
-        private static void LoginCiecPost(HttpListenerContext ctx, NameValueCollection form)
+        private static void AccesoCiec(HttpListenerContext ctx, NameValueCollection form)
         {
             string error = "";
             if (form["rfc"] != null)
@@ -175,7 +175,7 @@ namespace PortalSat
         /// password. The key must open with the password and match the certificate, whose
         /// x500UniqueIdentifier ("RFC / CURP") names the RFC.
         /// </summary>
-        private static void LoginFiel(HttpListenerContext ctx, NameValueCollection form)
+        private static void AccesoFiel(HttpListenerContext ctx, NameValueCollection form)
         {
             string error = null;
             if (form["fileCertificate"] != null)
