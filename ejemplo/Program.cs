@@ -23,11 +23,14 @@ namespace Ejemplo
             string carpeta = texto("rutaGuardarArchivos");
             string respuesta = AppDomain.CurrentDomain.BaseDirectory + nombreArchivo + ".txt";
             File.Delete(respuesta);
+            // An image left by an earlier run would be shown instead of this run's.
+            string imagen = Path.Combine(carpeta, "bajoImagen.txt");
+            if (carpeta != "" && File.Exists(imagen))
+                File.Delete(imagen);
 
             // The library waits for the captcha's answer in <nombreArchivo>.txt beside this program.
             new Thread(() =>
             {
-                string imagen = Path.Combine(carpeta, "bajoImagen.txt");
                 while (!File.Exists(imagen))
                     Thread.Sleep(500);
                 Thread.Sleep(500);

@@ -23,7 +23,7 @@ int InternetGetCookieEx(const char *url, const char *name, char *data, unsigned 
         if (!tab)
             continue;
         *tab = '\0';
-        linea[strcspn(tab + 1, "\r\n") + (tab + 1 - linea)] = '\0';
+        tab[1 + strcspn(tab + 1, "\r\n")] = '\0';
         if (strncmp(url, linea, strlen(linea)) == 0 && tab[1])
             cookies = tab + 1;
     }
