@@ -55,8 +55,8 @@ namespace DescargaSatFiel
 
         /// <summary>
         /// Blocks until termino is set and pumps messages meanwhile. It returns "" on success,
-        /// "otroCaptcha" when that file is dropped, the login error text, or the message of any
-        /// exception thrown during setup.
+        /// "otroCaptcha" when that file is dropped, the login error text, the message of a failed
+        /// download, or the message of any exception thrown during setup.
         /// </summary>
         [STAThread]
         public string SolicitarDescarga(string fechaInicio, string fechaFin, string rutaCer, string rutaKey, string contrasenaKey, 
@@ -87,6 +87,10 @@ namespace DescargaSatFiel
             _descargarConCaptcha = descargarConCaptcha;
             _rfc = rfc;
             _ciec = ciec;
+            // A second call on the same instance starts over.
+            termino = false;
+            esOtroCaptcha = false;
+            errorLogin = "";
 
             try
             {
@@ -131,7 +135,7 @@ namespace DescargaSatFiel
                     wbGeneral.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(LeerCaptcha);
                     // Only the part before '&' is logged below, so the credentials placed in this
                     // URL stay out of the log.
-                    string post = string.Format("Ecom_Password={0}&Ecom_User_ID={1}", _rfc, _ciec);
+                    string post = string.Format("Ecom_Password={0}&Ecom_User_ID={1}", _ciec, _rfc);
                     string url = "https://portalcfdi.facturaelectronica.sat.gob.mx/&" + post;
                     wbGeneral.Url = new Uri(url);
                     EscribeLog(false, "URL login: " + url.Split('&')[0]);
@@ -180,6 +184,7 @@ namespace DescargaSatFiel
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(500);
                 }
+                t.Dispose();
                 if (esOtroCaptcha)
                 {
                     return "otroCaptcha";
@@ -445,15 +450,16 @@ namespace DescargaSatFiel
         }
 
         /// <summary>
-        /// Waits 3 s after the post-login load, then swaps handlers and opens the issued or
-        /// received query page, depending on _tipoConsulta.
+        /// Removes itself on the first load after the login submit, so later loads start no second
+        /// search. It waits 3 s, then attaches IrPaginaDescargas and opens the issued or received
+        /// query page, depending on _tipoConsulta.
         /// </summary>
         private void IniciarBusqueda(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
+            wbGeneral.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(IniciarBusqueda);
             Utils.Timer(3, (s4, a4) =>
             {
                 ((Timer)s4).Stop();
-                wbGeneral.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(IniciarBusqueda);
                 wbGeneral.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(IrPaginaDescargas);
 
                 wbGeneral.Url = new Uri(_tipoConsulta == 1 ? "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaEmisor.aspx" : "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaReceptor.aspx");
@@ -512,8 +518,8 @@ namespace DescargaSatFiel
 
         /// <summary>
         /// Writes the progress to fechaDescargando.txt, then searches one day per pass until
-        /// _fechaPrincio is past _fechaFinal. After that, when hours were given, it repeats by hour
-        /// until _horaInicioRecorrido reaches _horaFinRecorrido.
+        /// _fechaPrincio is past _fechaFinal. After that, when hours were given, it repeats the last
+        /// day by hour until _horaInicioRecorrido reaches _horaFinRecorrido.
         /// </summary>
         private void RecorrerFechas()
         {
@@ -537,6 +543,7 @@ namespace DescargaSatFiel
                 {
                     if (_horaInicioRecorrido < _horaFinRecorrido)
                     {
+                        _fechaPrincio = _fechaFinal;
                         ColocarFiltros(true);
                     }
                     else
@@ -692,6 +699,22 @@ namespace DescargaSatFiel
                                         contador = 0;
                                         try
                                         {
+                                            if (_estadoVigenteCancelado == 1)
+                                            {
+                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("vigente") == -1)
+                                                    continue;
+                                            }
+                                            if (_estadoVigenteCancelado == 2)
+                                            {
+                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("cancelado") == -1)
+                                                    continue;
+
+                                            }
+                                        }
+                                        catch { }
+
+                                        try
+                                        {
                                             // The type filter reads column 10; _tipoComprobante
                                             // values 1 to 4 need "ingreso", "egreso", "traslado"
                                             // or "nómina" in that column, and 0 takes every row.
@@ -740,22 +763,6 @@ namespace DescargaSatFiel
                                             
                                         }
                                         catch { }
-
-                                        try
-                                        {
-                                            if (_estadoVigenteCancelado == 1)
-                                            {
-                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("vigente") == -1)
-                                                    continue;
-                                            }
-                                            if (_estadoVigenteCancelado == 2)
-                                            {
-                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("cancelado") == -1)
-                                                    continue;
-
-                                            }
-                                        }
-                                        catch { }
                                     }
                                 }
                             }
@@ -778,9 +785,13 @@ namespace DescargaSatFiel
                             _fechaPrincio = _fechaPrincio.AddDays(1);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        termino = true;
+                        // The run logs out and ends with the failure's message instead of
+                        // searching on.
+                        errorLogin = ex.Message;
+                        Salir();
+                        return;
                     }
 
                     // In hourly mode each search moves on one hour.
@@ -802,6 +813,7 @@ namespace DescargaSatFiel
         private async Task DownloadFileAsync(Descarga desc)
         {
             string cookiesss = "";
+            string nombre = "";
             cookiesss = FullWebBrowserCookie.GetCookieInternal(new Uri(_tipoConsulta == 1 ? "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaEmisor.aspx" : "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaReceptor.aspx"), false);
 
             try
@@ -810,7 +822,6 @@ namespace DescargaSatFiel
                 {
                     client.Headers.Add("Cookie: " + cookiesss);
                     client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                    string nombre = "";
 
                     if (!Directory.Exists(_rutaGuardarArchivos))
                     {
@@ -827,6 +838,9 @@ namespace DescargaSatFiel
             }
             catch (Exception ex)
             {
+                // A failed download can leave a partial file, which a later run would skip.
+                if (File.Exists(nombre))
+                    File.Delete(nombre);
                 throw ex;
             }
         }

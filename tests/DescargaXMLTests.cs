@@ -104,7 +104,7 @@ namespace DescargaSatFiel.Tests
         /// </summary>
         private string Descargar(string fechaInicio, string fechaFin, int tipoConsulta = 2, bool masDe500 = true, int tipoComprobante = 0,
             string uuid = "", string horaInicio = "", string horaFin = "", bool conCaptcha = true, string ciec = "ciec1234",
-            string contrasenaKey = "12345678a", Action<string, string> alVerCaptcha = null)
+            string contrasenaKey = "12345678a", Action<string, string> alVerCaptcha = null, int estadoVigenteCancelado = 0, DescargaXML descarga = null)
         {
             string nombreArchivo = Guid.NewGuid().ToString("N");
             string respuesta = app + nombreArchivo + ".txt";
@@ -121,9 +121,9 @@ namespace DescargaSatFiel.Tests
 
             string resultado = null;
             ManualResetEvent hecho = new ManualResetEvent(false);
-            trabajosUi.Add(() => resultado = new DescargaXML().SolicitarDescarga(fechaInicio, fechaFin, Path.Combine(app, "datos", "prueba.cer"), Path.Combine(app, "datos", "prueba.key"),
+            trabajosUi.Add(() => resultado = (descarga ?? new DescargaXML()).SolicitarDescarga(fechaInicio, fechaFin, Path.Combine(app, "datos", "prueba.cer"), Path.Combine(app, "datos", "prueba.key"),
                 contrasenaKey, tipoConsulta, "", carpeta, "sc." + DateTime.Today.Year, "sc." + DateTime.Now.ToString("yyyyMMddHH"), nombreArchivo,
-                tipoComprobante, masDe500, "", uuid, 0, horaInicio, horaFin, null, conCaptcha, "AAA010101AAA", ciec));
+                tipoComprobante, masDe500, "", uuid, estadoVigenteCancelado, horaInicio, horaFin, null, conCaptcha, "AAA010101AAA", ciec));
             if (!conCaptcha)
             {
                 // An e.firma refusal leaves the search that it had scheduled for 3 s later; it
@@ -151,6 +151,11 @@ namespace DescargaSatFiel.Tests
         [Fact]
         public void DescargaRecibidosDiaPorDia()
         {
+            // A download that fails is reported, and the next run fetches what it missed.
+            string estorbo = Path.Combine(carpeta, "03112026_" + R3 + ".xml");
+            Directory.CreateDirectory(estorbo);
+            Assert.NotEqual("", Descargar("02/11/2026", "03/11/2026"));
+            Directory.Delete(estorbo);
             Assert.Equal("", Descargar("02/11/2026", "03/11/2026"));
             Assert.Equal(new[] { "02112026_" + R1 + ".xml", "02112026_" + R2 + ".xml", "02112026_" + R4 + ".xml", "03112026_" + R3 + ".xml" }, Archivos());
             Assert.Equal(File.ReadAllText(Path.Combine(app, "datos", R3 + ".xml")), File.ReadAllText(Path.Combine(carpeta, "03112026_" + R3 + ".xml")));
@@ -183,14 +188,18 @@ namespace DescargaSatFiel.Tests
         {
             // 08 to 09 finds R1 and 09 to 10 finds R2; R4, at 15:00, is left out.
             Assert.Equal("", Descargar("02/11/2026", "02/11/2026", horaInicio: "8", horaFin: "10"));
-            Assert.Equal(new[] { R1 + ".xml", R2 + ".xml" }, Archivos().Select(n => n.Substring(9)));
+            // Issued on 04/11 from 11 to 14 finds E1 at 11:00; E2, at 13:00 on 05/11, is left out.
+            Assert.Equal("", Descargar("04/11/2026", "04/11/2026", tipoConsulta: 1, horaInicio: "11", horaFin: "14"));
+            Assert.Equal(new[] { "02112026_" + R1 + ".xml", "02112026_" + R2 + ".xml", "04112026_7B2D3F40-1C2E-4D6F-9081-000000000001.xml" }, Archivos());
         }
 
         [Fact]
-        public void FiltraPorTipoDeComprobante()
+        public void FiltraPorTipoYEstadoDeComprobante()
         {
             Assert.Equal("", Descargar("02/11/2026", "03/11/2026", tipoComprobante: 2));
             Assert.Equal(new[] { "02112026_" + R2 + ".xml" }, Archivos());
+            Assert.Equal("", Descargar("02/11/2026", "03/11/2026", estadoVigenteCancelado: 2));
+            Assert.Equal(new[] { "02112026_" + R2 + ".xml", "03112026_" + R3 + ".xml" }, Archivos());
         }
 
         [Fact]
@@ -208,8 +217,12 @@ namespace DescargaSatFiel.Tests
             Assert.False(File.Exists(cancelar));
             Assert.Empty(Archivos());
 
-            Assert.Equal("otroCaptcha", Descargar("02/11/2026", "03/11/2026", alVerCaptcha: (r, c) => File.WriteAllText(app + "otrocaptcha.txt", "")));
+            // The host asks again on the same instance for another captcha.
+            DescargaXML descarga = new DescargaXML();
+            Assert.Equal("otroCaptcha", Descargar("02/11/2026", "03/11/2026", alVerCaptcha: (r, c) => File.WriteAllText(app + "otrocaptcha.txt", ""), descarga: descarga));
             Assert.False(File.Exists(app + "otrocaptcha.txt"));
+            Assert.Equal("", Descargar("03/11/2026", "03/11/2026", descarga: descarga));
+            Assert.Equal(new[] { "03112026_" + R3 + ".xml" }, Archivos());
         }
 
         [Fact]
