@@ -665,13 +665,13 @@ namespace DescargaSatFiel
             wbGeneral.DocumentTitleChanged -= new EventHandler(BuscoComprobantes);
             IList<Descarga> archivosDescargar = new List<Descarga>();
             // The first row of the result table is a header and is skipped below.
-            HtmlElementCollection gridPaginas = wbGeneral.Document.GetElementById("ctl00_MainContent_tblResult").Children[0].Children;
-            if (gridPaginas != null)
+            HtmlElementCollection filasResultado = wbGeneral.Document.GetElementById("ctl00_MainContent_tblResult").Children[0].Children;
+            if (filasResultado != null)
             {
-                if (gridPaginas.Count > 0)
+                if (filasResultado.Count > 0)
                 {
                     int pIniciada = 0;
-                    foreach (HtmlElement parr in gridPaginas)
+                    foreach (HtmlElement fila in filasResultado)
                     {
                         if (pIniciada == 0)
                         {
@@ -683,17 +683,17 @@ namespace DescargaSatFiel
                         string uuid = "";
                         // This chain of FirstChild calls follows the grid's exact nesting down to
                         // the cell that holds the action buttons.
-                        HtmlElement fchild2 = parr.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild;
-                        if (fchild2 != null)
+                        HtmlElement celdaAcciones = fila.FirstChild.FirstChild.FirstChild.FirstChild.FirstChild;
+                        if (celdaAcciones != null)
                         {
-                            if (fchild2.Children.Count > 0)
+                            if (celdaAcciones.Children.Count > 0)
                             {
-                                for (int o = 0; o < fchild2.Children.Count; o++)
+                                for (int o = 0; o < celdaAcciones.Children.Count; o++)
                                 {
-                                    if (fchild2.Children[o].FirstChild == null)
+                                    if (celdaAcciones.Children[o].FirstChild == null)
                                         continue;
 
-                                    if (fchild2.Children[o].FirstChild.Name == "BtnDescarga")
+                                    if (celdaAcciones.Children[o].FirstChild.Name == "BtnDescarga")
                                     {
                                         _descargandoXMLS = true;
                                         contador = 0;
@@ -701,12 +701,12 @@ namespace DescargaSatFiel
                                         {
                                             if (_estadoVigenteCancelado == 1)
                                             {
-                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("vigente") == -1)
+                                                if (fila.Children[12].InnerHtml.ToLower().IndexOf("vigente") == -1)
                                                     continue;
                                             }
                                             if (_estadoVigenteCancelado == 2)
                                             {
-                                                if (parr.Children[12].InnerHtml.ToLower().IndexOf("cancelado") == -1)
+                                                if (fila.Children[12].InnerHtml.ToLower().IndexOf("cancelado") == -1)
                                                     continue;
 
                                             }
@@ -722,28 +722,28 @@ namespace DescargaSatFiel
                                             {
                                                 if (_tipoComprobante == 1)
                                                 {
-                                                    if (parr.Children[10].InnerHtml.ToLower().IndexOf("ingreso") == -1)
+                                                    if (fila.Children[10].InnerHtml.ToLower().IndexOf("ingreso") == -1)
                                                         continue;
 
                                                 }
                                                 if (_tipoComprobante == 2)
                                                 {
-                                                    if (parr.Children[10].InnerHtml.ToLower().IndexOf("egreso") == -1)
+                                                    if (fila.Children[10].InnerHtml.ToLower().IndexOf("egreso") == -1)
                                                         continue;
                                                 }
                                                 if (_tipoComprobante == 3)
                                                 {
-                                                    if (parr.Children[10].InnerHtml.ToLower().IndexOf("traslado") == -1)
+                                                    if (fila.Children[10].InnerHtml.ToLower().IndexOf("traslado") == -1)
                                                         continue;
                                                 }
                                                 if (_tipoComprobante == 4)
                                                 {
-                                                    if (parr.Children[10].InnerHtml.ToLower().IndexOf("nómina") == -1)
+                                                    if (fila.Children[10].InnerHtml.ToLower().IndexOf("nómina") == -1)
                                                         continue;
                                                 }
                                             }
 
-                                            string cadena = fchild2.Children[o].FirstChild.OuterHtml;
+                                            string cadena = celdaAcciones.Children[o].FirstChild.OuterHtml;
                                             // The link is cut out of the button's script call.
                                             // Markup such as
                                             // "...('RecuperaCfdi.aspx?Datos=x','Recuperacion..."
@@ -753,7 +753,7 @@ namespace DescargaSatFiel
                                             int pos1 = cadena.IndexOf("RecuperaCfdi.aspx");
                                             int pos2 = cadena.IndexOf("','Recuperacion");
                                             urlDescarga = "https://portalcfdi.facturaelectronica.sat.gob.mx/" + cadena.Substring(pos1, pos2 - pos1);
-                                            uuid = parr.Children[1].InnerText;
+                                            uuid = fila.Children[1].InnerText;
                                             
                                             // A UUID already in the list is not added twice.
                                             if (archivosDescargar.Where(P => P.Uuid == uuid).Count() == 0)
