@@ -812,15 +812,14 @@ namespace DescargaSatFiel
         /// </summary>
         private async Task DownloadFileAsync(Descarga desc)
         {
-            string cookiesss = "";
             string nombre = "";
-            cookiesss = FullWebBrowserCookie.GetCookieInternal(new Uri(_tipoConsulta == 1 ? "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaEmisor.aspx" : "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaReceptor.aspx"), false);
+            string cookies = FullWebBrowserCookie.GetCookieInternal(new Uri(_tipoConsulta == 1 ? "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaEmisor.aspx" : "https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaReceptor.aspx"), false);
 
             try
             {
                 using (WebClient client = new WebClient())
                 {
-                    client.Headers.Add("Cookie: " + cookiesss);
+                    client.Headers.Add("Cookie: " + cookies);
                     client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
 
                     if (!Directory.Exists(_rutaGuardarArchivos))
