@@ -477,9 +477,9 @@ namespace DescargaSatFiel
             if (wbGeneral.Url.ToString().IndexOf("https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaReceptor.aspx") != -1 || wbGeneral.Url.ToString().IndexOf("https://portalcfdi.facturaelectronica.sat.gob.mx/ConsultaEmisor.aspx") != -1)
             {
                 ((WebBrowser)sender).DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(IrPaginaDescargas);
-                HtmlElement rdElemDescarga = wbGeneral.Document.GetElementById("ctl00_MainContent_RdoFechas");
+                HtmlElement rdFechasRadio = wbGeneral.Document.GetElementById("ctl00_MainContent_RdoFechas");
                 HtmlElement rdUuidRadio = wbGeneral.Document.GetElementById("ctl00_MainContent_RdoFolioFiscal");
-                if (rdElemDescarga != null)
+                if (rdFechasRadio != null)
                 {
                     EscribeLog(false, "Clic radio de búsquedas");
                     try
@@ -487,8 +487,8 @@ namespace DescargaSatFiel
                         // With a UUID the search is by fiscal folio; without one it is by date.
                         if (string.IsNullOrEmpty(_uuid))
                         {
-                            rdElemDescarga.SetAttribute("checked", "checked");
-                            rdElemDescarga.InvokeMember("click");
+                            rdFechasRadio.SetAttribute("checked", "checked");
+                            rdFechasRadio.InvokeMember("click");
                         }
                         else
                         {
