@@ -202,9 +202,9 @@ namespace DescargaSatFiel
         }
 
         /// <summary>
-        /// With esinicio true the log file is deleted; otherwise app is appended as one line.
+        /// With esinicio true the log file is deleted; otherwise texto is appended as one line.
         /// </summary>
-        private void EscribeLog(bool esinicio = false, string app = "")
+        private void EscribeLog(bool esinicio = false, string texto = "")
         {
             string log = AppDomain.CurrentDomain.BaseDirectory + "LOG_descarga.txt";
             if (esinicio == true)
@@ -216,7 +216,7 @@ namespace DescargaSatFiel
             {
                 using (StreamWriter file = File.AppendText(log))
                 {
-                    file.WriteLine(app);
+                    file.WriteLine(texto);
                 }
             }
         }
