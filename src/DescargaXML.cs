@@ -891,8 +891,8 @@ namespace DescargaSatFiel
             {
                 // Otherwise the search covers one hour: with _horaInicioRecorrido at 8 it runs
                 // from 08 to 09:00:00.
-                comboHorasInicio.SetAttribute("selectedindex", _horaInicioRecorrido.ToString(""));
-                comboHorasFin.SetAttribute("selectedindex", (_horaInicioRecorrido + 1).ToString(""));
+                comboHorasInicio.SetAttribute("selectedindex", _horaInicioRecorrido.ToString());
+                comboHorasFin.SetAttribute("selectedindex", (_horaInicioRecorrido + 1).ToString());
                 comboMinutosFin.SetAttribute("selectedindex", "0");
                 comboSegundosFin.SetAttribute("selectedindex", "0");
             }
